@@ -85,8 +85,16 @@ class Program
 				Console.WriteLine("*****************");
 				Console.WriteLine("Payment detected: " + sTempPayment);
 				Console.WriteLine("*****************");
-				//  Send results to web
-				SendPaymentAsync(sTempPayment, sPaySyncUrl);
+				//  Send results to web, and mark the payment in the log when that fails
+				try
+				{
+					SendPaymentAsync(sTempPayment, sPaySyncUrl).Wait();
+				}
+				catch (AggregateException oError)
+				{
+					Console.WriteLine("Payment not sent: " + oError.InnerException.Message);
+					sTempPayment += " (not sent)";
+				}
 				//	Save payment to log
 				System.IO.File.AppendAllText(sPaymentLog, sTempPayment + System.Environment.NewLine);
 			}
@@ -148,13 +156,13 @@ class Program
 	{
 		using (var oClient = new HttpClient())
 		{
-			oClient.DefaultRequestHeaders.Add("ContentType", "application/x-www-form-urlencoded");
 			oClient.DefaultRequestHeaders.Add("Accept", "*/*");
 			oClient.DefaultRequestHeaders.Add("Cache-Control", "no-cache");
 			oClient.DefaultRequestHeaders.Add("Accept-Encoding", "gzip, deflate, br");
 			oClient.DefaultRequestHeaders.Add("Connection", "keep-alive");
 
-			var response = await oClient.PostAsync(Url, new StringContent(Payment, Encoding.UTF8));
+			var response = await oClient.PostAsync(Url, new StringContent(Payment, Encoding.UTF8, "application/x-www-form-urlencoded"));
+			response.EnsureSuccessStatusCode();
 		}
 	}
 	#endregion

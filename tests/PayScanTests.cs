@@ -20,6 +20,7 @@ class PayScanRun : IDisposable
 	public string m_sChatFile;
 	public string m_sUrl;
 	public ConcurrentQueue<string> m_oPosts = new ConcurrentQueue<string>();
+	public string m_sContentType;
 	public Process m_oProcess;
 	private StringBuilder m_oOutput = new StringBuilder();
 	private HttpListener m_oListener = new HttpListener();
@@ -46,6 +47,7 @@ class PayScanRun : IDisposable
 				while (true)
 				{
 					HttpListenerContext oContext = m_oListener.GetContext();
+					m_sContentType = oContext.Request.ContentType;
 					m_oPosts.Enqueue(oContext.Request.Url.AbsolutePath + " " + new StreamReader(oContext.Request.InputStream).ReadToEnd());
 					oContext.Response.Close();
 				}
@@ -104,6 +106,7 @@ public class PayScanTests
 			oRun.Append("[12:02]  Second Life: secondlife:///app/agent/u2/inspect paid you L$20: Shoes");
 			oRun.WaitFor(() => oRun.m_oPosts.Count == 2, "second post");
 			Assert.Equal(new[] { "/new/ [12:01] u1 paid you L$10", "/new/ [12:02] u2 paid you L$20" }, oRun.m_oPosts.ToArray());
+			Assert.StartsWith("application/x-www-form-urlencoded", oRun.m_sContentType);
 			Assert.Contains("Payment detected: [12:01] u1 paid you L$10", oRun.Output);
 			Assert.Contains("Payment detected: [12:02] u2 paid you L$20", oRun.Output);
 			string sLog = Path.Combine(oRun.m_sFolder, "paymentlog.txt");
@@ -116,17 +119,20 @@ public class PayScanTests
 	#endregion
 	#region RadegastLines
 	/// <summary>
-	/// A chat.txt under a Radegast folder keeps the part after the colon
+	/// A chat.txt under a Radegast folder keeps the part after the colon; a payment that can't be sent is marked in the log
 	/// </summary>
 	[Fact]
 	public void RadegastLines()
 	{
-		using (PayScanRun oRun = new PayScanRun("Radegast", "[11:59] PaySync: <SVLURL|{url}|>"))
+		using (PayScanRun oRun = new PayScanRun("Radegast", ""))
 		{
-			oRun.WaitFor(() => oRun.Output.Contains("URL set to " + oRun.m_sUrl), "URL set");
-			oRun.Append("[12:01] Some Resident paid you L$5: Hat");
+			oRun.WaitFor(() => oRun.Output.Contains("URL set to"), "start");
+			oRun.Append("[12:00] Some Resident paid you L$1: Early");
+			oRun.WaitFor(() => oRun.Output.Contains("Payment not sent"), "failed post");
+			oRun.Append("[12:00] PaySync: <SVLURL|{url}|>\n[12:01] Some Resident paid you L$5: Hat");
 			oRun.WaitFor(() => oRun.m_oPosts.Count == 1, "post");
 			Assert.Equal("/ [12:01] Some Resident paid you L$5: Hat", oRun.m_oPosts.Single());
+			Assert.Equal("[12:00] Some Resident paid you L$1: Early (not sent)", File.ReadAllLines(Path.Combine(oRun.m_sFolder, "paymentlog.txt"))[1]);
 		}
 	}
 	#endregion
