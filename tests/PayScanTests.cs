@@ -91,7 +91,7 @@ public class PayScanTests
 {
 	#region FirestormRelay
 	/// <summary>
-	/// Jobs 2 and 3: the old payment is skipped, a newer URL is taken up, and each new payment is cleaned, printed, posted to it and logged
+	/// The old payment is skipped, a newer URL is taken up, and each new payment is cleaned, printed, posted to it and logged
 	/// </summary>
 	[Fact]
 	public void FirestormRelay()
@@ -138,7 +138,7 @@ public class PayScanTests
 	#endregion
 	#region MissingChatFile
 	/// <summary>
-	/// Job 1: a ChatFilePath that names no file is reported, and the program ends once input closes, logging nothing
+	/// A ChatFilePath that names no file is reported, and the program ends once input closes, logging nothing
 	/// </summary>
 	[Fact]
 	public void MissingChatFile()
